@@ -24,6 +24,7 @@ public sealed class DiscoveryService : IDiscoveryService, IDisposable
 
     private readonly ILogService logService;
     private readonly IEventBus eventBus;
+    private readonly IPAddress broadcastAddress;
     private readonly object syncRoot = new();
     private readonly Dictionary<string, DiscoveredServer> discoveredServers = new(StringComparer.Ordinal);
 
@@ -31,10 +32,11 @@ public sealed class DiscoveryService : IDiscoveryService, IDisposable
     private UdpClient? listenerClient;
     private Guid? activePairingSessionId;
 
-    public DiscoveryService(ILogService logService, IEventBus eventBus)
+    public DiscoveryService(ILogService logService, IEventBus eventBus, IPAddress? broadcastAddress = null)
     {
         this.logService = logService;
         this.eventBus = eventBus;
+        this.broadcastAddress = broadcastAddress ?? IPAddress.Broadcast;
     }
 
     public bool IsRunning { get; private set; }
@@ -150,7 +152,7 @@ public sealed class DiscoveryService : IDiscoveryService, IDisposable
 
         await udpClient.SendAsync(
             payload,
-            new IPEndPoint(IPAddress.Broadcast, 41234),
+            new IPEndPoint(broadcastAddress, 41234),
             cancellationToken).ConfigureAwait(false);
 
         LastBroadcast = advertisement.Timestamp;

@@ -1,4 +1,3 @@
-using ItsMine.Core.Interfaces;
 using ItsMine.Core.Models;
 using ItsMine.Core.Services;
 using Microsoft.AspNetCore.Builder;
