@@ -9,7 +9,7 @@ using ItsMine.Core.Models;
 
 namespace ItsMine.Core.Services;
 
-public sealed class DiscoveryService : IDiscoveryService, IDisposable
+public sealed class DiscoveryService : IDiscoveryService, IProtectionEngineService, IDisposable
 {
     private const string LogSource = "DiscoveryService";
     private const string ApplicationName = "ItsMine";
