@@ -1,7 +1,9 @@
 using System.IO;
 using System.Net;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
 using ItsMine.Core.Services;
 
 namespace ItsMine.Desktop.Services;
@@ -25,7 +27,7 @@ public sealed class DevelopmentHttpsCertificateProvider
 
     public X509Certificate2 GetCertificate()
     {
-        Directory.CreateDirectory(GetCertificateDirectory());
+        CreatePrivateCertificateDirectory();
 
         var certificatePath = GetCertificatePath();
         var publicCertificatePath = GetPublicCertificatePath();
@@ -36,9 +38,9 @@ public sealed class DevelopmentHttpsCertificateProvider
             try
             {
                 var existingCertificate = LoadRuntimeCertificate(certificatePath);
-                // A certificate is reused only while its SAN still holds the machine name and
-                // every current IPv4 address; a new address or renamed machine falls through to
-                // regeneration.
+                // A certificate is reused only while it has not expired and its SAN still holds the
+                // machine name and every current IPv4 address; an expired certificate, a new address
+                // or a renamed machine falls through to regeneration.
                 if (CertificateMatchesEnvironment(existingCertificate, localAddresses))
                 {
                     TrustCertificate(existingCertificate);
@@ -78,6 +80,31 @@ public sealed class DevelopmentHttpsCertificateProvider
     private static string GetCertificateDirectory()
     {
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Vellalio", "ItsMine", "Certificates");
+    }
+
+    /// <summary>
+    /// The PFX holds the private key without a password, so the folder is kept for the current user
+    /// alone; a folder that another user owns cannot be taken over and fails here.
+    /// </summary>
+    private static void CreatePrivateCertificateDirectory()
+    {
+        var directory = Directory.CreateDirectory(GetCertificateDirectory());
+        if (OperatingSystem.IsWindows())
+        {
+            var security = new DirectorySecurity();
+            security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
+            security.AddAccessRule(new FileSystemAccessRule(
+                WindowsIdentity.GetCurrent().User!,
+                FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                PropagationFlags.None,
+                AccessControlType.Allow));
+            directory.SetAccessControl(security);
+        }
+        else
+        {
+            directory.UnixFileMode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
+        }
     }
 
     private static byte[] CreateCertificatePackage(IPAddress[] localAddresses)
@@ -127,7 +154,8 @@ public sealed class DevelopmentHttpsCertificateProvider
     private static bool CertificateMatchesEnvironment(X509Certificate2 certificate, IPAddress[] localAddresses)
     {
         var subjectAlternativeName = certificate.Extensions["2.5.29.17"]?.Format(false) ?? string.Empty;
-        return subjectAlternativeName.Contains(Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+        return certificate.NotAfter > DateTime.Now
+               && subjectAlternativeName.Contains(Environment.MachineName, StringComparison.OrdinalIgnoreCase)
                && localAddresses.All(address => subjectAlternativeName.Contains(address.ToString(), StringComparison.OrdinalIgnoreCase));
     }
 

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ItsMine.Core.Models;
 using ItsMine.Core.Services;
@@ -10,6 +12,7 @@ namespace ItsMine.Tests;
 public sealed class DesktopTests
 {
     [Fact]
+    [UnsupportedOSPlatform("windows")]
     public void CertificateIsWrittenAndReused()
     {
         var provider = new DevelopmentHttpsCertificateProvider(new LogService());
@@ -23,7 +26,27 @@ public sealed class DesktopTests
         Assert.Contains("localhost", subjectAlternativeName);
         Assert.Contains(Environment.MachineName, subjectAlternativeName);
         Assert.Equal(first.Thumbprint, X509CertificateLoader.LoadCertificateFromFile(DevelopmentHttpsCertificateProvider.GetPublicCertificatePath()).Thumbprint);
-        Assert.True(File.Exists(Path.ChangeExtension(DevelopmentHttpsCertificateProvider.GetPublicCertificatePath(), ".pfx")));
+        var certificatePath = Path.ChangeExtension(DevelopmentHttpsCertificateProvider.GetPublicCertificatePath(), ".pfx");
+        Assert.True(File.Exists(certificatePath));
+        // The private key has no password, so no other user may enter its folder.
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(Path.GetDirectoryName(certificatePath)!));
+
+        // A stored certificate that still fits the machine but has expired is replaced.
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=Expired", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var subjectAlternativeNameBuilder = new SubjectAlternativeNameBuilder();
+        subjectAlternativeNameBuilder.AddDnsName(Environment.MachineName);
+        foreach (var address in LocalNetworkService.GetLocalIPv4Addresses())
+        {
+            subjectAlternativeNameBuilder.AddIpAddress(address);
+        }
+        request.CertificateExtensions.Add(subjectAlternativeNameBuilder.Build());
+        using (var expired = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddYears(-3), DateTimeOffset.UtcNow.AddYears(-1)))
+        {
+            File.WriteAllBytes(certificatePath, expired.Export(X509ContentType.Pfx));
+        }
+        using var renewed = provider.GetCertificate();
+        Assert.True(renewed.NotAfter > DateTime.Now);
     }
 
     [Fact]
