@@ -93,9 +93,9 @@ public sealed class MemoryProfileService(IMemoryVaultService memoryVaultService,
         // Old photo rows are cleared before the draft's list is inserted from sort order 1, so the
         // draft's list replaces the stored photos. Files copied earlier stay on disk.
         DeleteReferencePhotos(connection, transaction, profileId);
-        // Partial profile built only so the photo copy has the type, name and id it needs for the
-        // folder path. The other fields and CreatedUtc are not written to memory_profiles; the
-        // UPDATE below sets them from the draft.
+        // Partial profile built so the photo copy has the type, name and id it needs for the folder
+        // path, and the UPDATE below stores the same type. The other fields and CreatedUtc are not
+        // written to memory_profiles; the UPDATE sets them from the draft.
         var profile = new MemoryProfile
         {
             ProfileId = profileId,
@@ -113,7 +113,8 @@ public sealed class MemoryProfileService(IMemoryVaultService memoryVaultService,
         command.Transaction = transaction;
         command.CommandText = """
         UPDATE memory_profiles
-        SET name = $name,
+        SET profile_type = $profile_type,
+            name = $name,
             nickname = $nickname,
             birthday = $birthday,
             gender = $gender,
@@ -128,6 +129,7 @@ public sealed class MemoryProfileService(IMemoryVaultService memoryVaultService,
         """;
         command.Parameters.AddWithValue("$profile_id", profileId.ToString());
         command.Parameters.AddWithValue("$vault_id", vault.VaultId.ToString());
+        command.Parameters.AddWithValue("$profile_type", profile.ProfileType);
         command.Parameters.AddWithValue("$name", draft.Name.Trim());
         command.Parameters.AddWithValue("$nickname", draft.Nickname.Trim());
         command.Parameters.AddWithValue("$birthday", ToDatabaseValue(draft.Birthday));
@@ -154,6 +156,8 @@ public sealed class MemoryProfileService(IMemoryVaultService memoryVaultService,
         // Loads the profile outside the transaction, for its name, type and id in the folder path.
         // First throws when the id is not in the current vault.
         var profile = GetProfiles().First(profile => profile.ProfileId == profileId);
+        // The new photo rows take their time from the profile, so it is the time they are added.
+        profile.CreatedUtc = DateTimeOffset.UtcNow;
         using var connection = new SqliteConnection($"Data Source={vault.DatabasePath}");
         connection.Open();
         using var transaction = connection.BeginTransaction();

@@ -82,6 +82,10 @@ public sealed class MemoryProfileTests : IDisposable
         Assert.Equal(1, updated.ReferencePhotoCount);
         Assert.Equal([Path.Combine(training, "001_c.jpg")], service.GetReferencePhotoPaths(profile.ProfileId));
 
+        var retyped = service.UpdateProfile(profile.ProfileId, new MemoryProfileDraft { ProfileType = "Pet", Name = "Ann" });
+        Assert.Equal("Pet", retyped.ProfileType);
+        Assert.Equal(profile.ProfileId, Assert.Single(service.GetProfiles("Pet")).ProfileId);
+
         Assert.Throws<ArgumentException>(() => service.AddProfile(new MemoryProfileDraft { Name = " " }));
         Assert.Throws<ArgumentException>(() => service.UpdateProfile(profile.ProfileId, new MemoryProfileDraft()));
         Assert.Single(service.GetProfiles());
