@@ -63,6 +63,7 @@ public sealed class DiscoveryService : IDiscoveryService, IProtectionEngineServi
 
     public void Start()
     {
+        CancellationToken token;
         lock (syncRoot)
         {
             if (IsRunning)
@@ -71,13 +72,13 @@ public sealed class DiscoveryService : IDiscoveryService, IProtectionEngineServi
             }
 
             cancellationTokenSource = new CancellationTokenSource();
+            token = cancellationTokenSource.Token;
             IsRunning = true;
         }
 
         logService.Information(LogSource, "Discovery service started");
         eventBus.Publish(new DiscoveryServiceStartedEvent());
 
-        var token = cancellationTokenSource!.Token;
         _ = Task.Run(() => BroadcastLoopAsync(token), token);
         _ = Task.Run(() => ListenLoopAsync(token), token);
         _ = Task.Run(() => ExpirationLoopAsync(token), token);
@@ -166,18 +167,25 @@ public sealed class DiscoveryService : IDiscoveryService, IProtectionEngineServi
 
     private async Task ListenLoopAsync(CancellationToken cancellationToken)
     {
-        var udpClient = new UdpClient(41234)
-        {
-            EnableBroadcast = true
-        };
-
-        lock (syncRoot)
-        {
-            listenerClient = udpClient;
-        }
-
         try
         {
+            var udpClient = new UdpClient(41234)
+            {
+                EnableBroadcast = true
+            };
+
+            lock (syncRoot)
+            {
+                // A Stop that came before this point could not see the socket, so it is closed here.
+                if (cancellationTokenSource?.Token != cancellationToken)
+                {
+                    udpClient.Dispose();
+                    return;
+                }
+
+                listenerClient = udpClient;
+            }
+
             while (!cancellationToken.IsCancellationRequested)
             {
                 var receiveResult = await udpClient.ReceiveAsync(cancellationToken).ConfigureAwait(false);

@@ -115,5 +115,10 @@ public sealed class DiscoveryServiceTests
         service.Stop();
         Assert.False(service.IsRunning);
         using var rebound = new UdpClient(41234);
+
+        // A discovery port that is already taken is reported in the log.
+        using var blocked = new DiscoveryService(new LogService(), eventBus, IPAddress.Loopback);
+        blocked.Start();
+        TestSupport.WaitUntil(() => TestSupport.LogSince(start).Contains("Discovery listener error"));
     }
 }
