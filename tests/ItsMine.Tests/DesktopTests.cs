@@ -47,6 +47,17 @@ public sealed class DesktopTests
         }
         using var renewed = provider.GetCertificate();
         Assert.True(renewed.NotAfter > DateTime.Now);
+
+        // The replaced certificates leave the trust store: OpenSSL can't tell roots of one name apart.
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        foreach (var replaced in store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, renewed.Subject, false))
+        {
+            if (replaced.Thumbprint != renewed.Thumbprint)
+            {
+                store.Remove(replaced);
+            }
+        }
     }
 
     [Fact]
