@@ -84,7 +84,7 @@ public sealed class DevelopmentHttpsCertificateProvider
 
     /// <summary>
     /// The PFX holds the private key without a password, so the folder is kept for the current user
-    /// alone; a folder that another user owns cannot be taken over and fails here.
+    /// alone.
     /// </summary>
     private static void CreatePrivateCertificateDirectory()
     {
