@@ -26,9 +26,8 @@ public sealed class LogService : ILogService
         {
             Directory.CreateDirectory(LogsDirectory);
 
-            var currentLogDirectory = LogsDirectory;
             var filePath = Path.Combine(
-                currentLogDirectory,
+                LogsDirectory,
                 $"{entry.Timestamp.LocalDateTime:yyyy-MM-dd}.log");
 
             var formattedEntry = FormatEntry(entry);
