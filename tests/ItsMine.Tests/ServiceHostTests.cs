@@ -1,6 +1,5 @@
 using ItsMine.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 
 namespace ItsMine.Tests;
 
